@@ -75,7 +75,7 @@ namespace VisionCommon
 
         public DoublePoint Translation
         {
-            get => new StaticPoint(X, Y);
+            get => new DoublePoint(X, Y);
             set { X = value.X; Y = value.Y; }
         }
 

@@ -71,7 +71,8 @@ AlignData AlignT(PointsData *sourcePoints, PointsData *targetPoints)
 AlignData AlignT_ICP(PointsData *sourcePoints, PointsData *targetPoints)
 {
     int count = sourcePoints->Count, targetCount = targetPoints->Count;
-    PointData *src = CopyPoints(sourcePoints), *tgt = CopyPoints(targetPoints), *paired = CopyPoints(sourcePoints);
+    PointData *src = CopyPoints(sourcePoints), *tgt = CopyPoints(targetPoints);
+    PointData *paired = malloc(sizeof(PointData) * (count > 0 ? count : 1));
     int *pairs = calloc(count > 0 ? count : 1, sizeof(int));
     AlignData result = { 0.0, 0.0, 0.0 };
 
