@@ -33,6 +33,8 @@ namespace VisionAligner
             PointsData tgtPointData = ConvertPointsData(tgtPoints);
 
             AlignData alignData = AlignT(ref srcPointData, ref tgtPointData);
+            FreePointsData(srcPointData);
+            FreePointsData(tgtPointData);
 
             // Only the rotation is used here. X and Y are always zero in the returned delta.
             return new AlignDelta(new StaticPoint(0, 0), Angle.CreateWithRadian(alignData.T));
@@ -52,6 +54,8 @@ namespace VisionAligner
             PointsData tgtPointData = ConvertPointsData(tgtPoints);
 
             AlignData alignData = AlignT_ICP(ref srcPointData, ref tgtPointData);
+            FreePointsData(srcPointData);
+            FreePointsData(tgtPointData);
 
             return new AlignDelta(new StaticPoint(0, 0), Angle.CreateWithRadian(alignData.T));
         }
@@ -62,6 +66,8 @@ namespace VisionAligner
             PointsData tgtPointData = ConvertPointsData(tgtPoints);
 
             AlignData alignData = AlignXY_MultiPoints(ref srcPointData, ref tgtPointData);
+            FreePointsData(srcPointData);
+            FreePointsData(tgtPointData);
 
             // Only the translation is used here. The rotation is always zero in the returned
             // delta.
@@ -123,6 +129,18 @@ namespace VisionAligner
             }
 
             return pointsData;
+        }
+
+        /// <summary>
+        /// Frees what ConvertPointsData allocated: each point's block, then the pointer array.
+        /// </summary>
+        private static void FreePointsData(PointsData pointsData)
+        {
+            for (int pointIndex = 0; pointIndex < pointsData.Count; ++pointIndex)
+            {
+                Marshal.FreeHGlobal(Marshal.ReadIntPtr(pointsData.Points, Marshal.SizeOf(typeof(IntPtr)) * pointIndex));
+            }
+            Marshal.FreeHGlobal(pointsData.Points);
         }
 
         private static PointData ConvertPointData(DoublePoint point)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using VisionAligner;
 using VisionCommon;
@@ -98,6 +99,18 @@ namespace VisionAligner.Tests
                 origin.Y + sin * (p.X - origin.X) + cos * (p.Y - origin.Y) + dy)).ToList();
         }
 
+        /// <summary>
+        /// glibc's malloc totals; InUse (uordblks) is what malloc has handed out and not had back.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MallocInfo
+        {
+            public nuint Arena, Ordblks, Smblks, Hblks, Hblkhd, Usmblks, Fsmblks, InUse, Fordblks, Keepcost;
+        }
+
+        [DllImport("libc.so.6")]
+        private static extern MallocInfo mallinfo2();
+
         private static void AssertDelta(AlignResult result, double x, double y, double degree)
         {
             Assert.Equal(x, result.Delta.X, 6);
@@ -146,6 +159,12 @@ namespace VisionAligner.Tests
             Assert.Equal(AlignStatus.OK, result.Status);
             Assert.Equal(1, result.AlignCnt);
             Assert.Equal(eAlignAlgorithm.eICP, result.AlignAlgorithm);
+
+            // Each align frees the native point lists it builds; kept, 200 aligns would hold some 140 KB.
+            nuint inUse = mallinfo2().InUse;
+            for (int i = 0; i < 200; ++i)
+                Agent("StageAlign").Align(Marks, refPoints, 1);
+            Assert.True((long)(mallinfo2().InUse - inUse) < 32_000);
         }
 
         [Fact]
