@@ -59,11 +59,11 @@ namespace VisionAligner
         /// </summary>
         private AlignStatus GetRetrySpecStatus(AlignDelta alignDelta)
         {
-            bool isOverS = IsOverRetrySpecX(alignDelta);
-            isOverS |= IsOverRetrySpecY(alignDelta);
-            isOverS |= IsOverRetrySpecT(alignDelta.T);
+            bool isOverSpec = IsOverRetrySpecX(alignDelta);
+            isOverSpec |= IsOverRetrySpecY(alignDelta);
+            isOverSpec |= IsOverRetrySpecT(alignDelta.T);
 
-            return isOverS ? AlignStatus.Retry : AlignStatus.Skip;
+            return isOverSpec ? AlignStatus.Retry : AlignStatus.Skip;
         }
 
         private bool IsOverRetrySpecX(AlignDelta alignDelta)

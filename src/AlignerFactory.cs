@@ -40,8 +40,8 @@ namespace VisionAligner
 			// Event Observable Used
 			if (_EventDisposable == null)
 			{
-				var recipeupdateObservable = VisionEventId.GetRecipeUpdateObservable();
-				_EventDisposable = recipeupdateObservable.Subscribe(_ => UpdateAlignAgentManager());
+				var recipeUpdateObservable = VisionEventId.GetRecipeUpdateObservable();
+				_EventDisposable = recipeUpdateObservable.Subscribe(_ => UpdateAlignAgentManager());
 			}
 		}
 

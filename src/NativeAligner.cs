@@ -15,17 +15,17 @@ namespace VisionAligner
         private const string FILE_NAME_VISION_DLL = @"VisionCore.dll";
 
         [DllImport(FILE_NAME_VISION_DLL)]
-        private static extern AlignData AlignT(ref PointsData sourcePoints, ref PointsData targetPoint);
+        private static extern AlignData AlignT(ref PointsData sourcePoints, ref PointsData targetPoints);
         [DllImport(FILE_NAME_VISION_DLL)]
-        private static extern AlignData AlignT_ICP(ref PointsData sourcePoints, ref PointsData targetPoint);
+        private static extern AlignData AlignT_ICP(ref PointsData sourcePoints, ref PointsData targetPoints);
 
         [DllImport(FILE_NAME_VISION_DLL)]
-        private static extern AlignData AlignXY_MultiPoints(ref PointsData sourcePoints, ref PointsData targetPoint);
+        private static extern AlignData AlignXY_MultiPoints(ref PointsData sourcePoints, ref PointsData targetPoints);
         [DllImport(FILE_NAME_VISION_DLL)]
         private static extern AlignData AlignXY_SinglePoint(ref PointData sourcePoint, ref PointData targetPoint);
 
         [DllImport(FILE_NAME_VISION_DLL)]
-        private static extern AlignData HeadAlignXY(double angleRadian, ref PointData sourcePoints, ref PointData targetPoint);
+        private static extern AlignData HeadAlignXY(double angleRadian, ref PointData sourcePoint, ref PointData targetPoint);
 
         public static AlignDelta AlignT(List<DoublePoint> srcPoints, List<DoublePoint> tgtPoints)
         {
