@@ -290,22 +290,22 @@ namespace VisionAligner
         {
             // eAlignAxis is used as bit flags. IsTranslationEnabled is true if either the X or the
             // Y bit is set.
-            return (((int)alignAxis & (int)eAlignAxis.T) != 0);
+            return ((alignAxis & eAlignAxis.T) != 0);
         }
 
         protected static bool IsTranslationEnabled(eAlignAxis alignAxis)
         {
-            return (((int)alignAxis & (int)eAlignAxis.XY) != 0);
+            return ((alignAxis & eAlignAxis.XY) != 0);
         }
 
         protected static bool IsTranslationXEnabled(eAlignAxis alignAxis)
         {
-            return (((int)alignAxis & (int)eAlignAxis.X) != 0);
+            return ((alignAxis & eAlignAxis.X) != 0);
         }
 
         protected static bool IsTranslationYEnabled(eAlignAxis alignAxis)
         {
-            return (((int)alignAxis & (int)eAlignAxis.Y) != 0);
+            return ((alignAxis & eAlignAxis.Y) != 0);
         }
 
         protected abstract AlignDelta CalculateT(List<DoublePoint> meaPoints, List<DoublePoint> refPoints, int flipY);

@@ -124,7 +124,7 @@ namespace VisionAligner
         {
             // The comparison is strict, so RetryCnt = 0 turns the very first out-of-tolerance
             // result into RetryError.
-            return _CurrentRetryCount > (int)_AlignRecipe.AlignRetry.RetryCnt;
+            return _CurrentRetryCount > _AlignRecipe.AlignRetry.RetryCnt;
         }
     }
 }
